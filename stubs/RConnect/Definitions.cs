@@ -19,18 +19,14 @@ namespace RConnect.Definitions
     }
 
     /// <summary>
-    /// Names the database that a library is opened from.
+    /// Names the database that a library is opened from. The stand-in opens no database, so
+    /// nothing is kept.
     /// </summary>
     public class DatabaseInformation
     {
         public DatabaseInformation(string logicalPath, string name)
         {
-            LogicalPath = logicalPath;
-            Name = name;
         }
-
-        public string LogicalPath { get; }
-        public string Name { get; }
     }
 }
 
