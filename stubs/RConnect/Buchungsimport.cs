@@ -51,7 +51,7 @@ namespace rconnectfibu
                     if (message.StartsWith(@"FEHLER: "))
                     {
                         AbbruchPosition = i;
-                        _fehlermeldungen.Add(message.Insert(8, $@"Zeile {i + 1}: "));
+                        _fehlermeldungen.Add(message.Insert(@"FEHLER: ".Length, $@"Zeile {i + 1}: "));
                         return 1;
                     }
                     _fehlermeldungen.Add($@"Zeile {i + 1}: {message}");
