@@ -102,7 +102,6 @@ namespace Dorrinex.App.ReWe.BuImporter.Tests
         {
             var daten = Daten();
             typeof(BuImporterDaten).GetProperty(property).SetValue(daten, value);
-            ImportFile(@"a.txt", "15.03.2026;1200;8400;119,00;Rechnung\n");
 
             Assert.Equal(-1, Run(daten));
             Assert.Contains(message, _output);

@@ -47,44 +47,48 @@ namespace rconnectfibu
             {
                 if (!string.IsNullOrWhiteSpace(lines[i]))
                 {
-                    var message = Book(lines[i].Split(';').Select(field => field.Trim()).ToArray());
-                    if (message.StartsWith(@"FEHLER: "))
+                    string booking;
+                    var reason = Book(lines[i].Split(';').Select(field => field.Trim()).ToArray(), out booking);
+                    if (reason != null)
                     {
                         AbbruchPosition = i;
-                        _fehlermeldungen.Add(message.Insert(@"FEHLER: ".Length, $@"Zeile {i + 1}: "));
+                        _fehlermeldungen.Add($@"FEHLER: Zeile {i + 1}: {reason}");
                         return 1;
                     }
-                    _fehlermeldungen.Add($@"Zeile {i + 1}: {message}");
+                    _fehlermeldungen.Add($@"Zeile {i + 1}: {booking}");
                 }
             }
             return 0;
         }
 
         /// <summary>
-        /// Returns the booking's message, or the reason why the line is bad behind "FEHLER: ".
+        /// Returns the reason why the line is bad, or null with the booking's message in
+        /// <paramref name="booking"/>.
         /// </summary>
-        private string Book(string[] fields)
+        private string Book(string[] fields, out string booking)
         {
             DateTime datum = DefaultBuchungsdatum;
+            booking = null;
             decimal betrag;
             if (fields.Length != 5)
             {
-                return $@"FEHLER: {fields.Length} statt 5 Felder.";
+                return $@"{fields.Length} statt 5 Felder.";
             }
             if (fields[0].Length == 0 ? datum == default(DateTime)
                 : !DateTime.TryParseExact(fields[0], @"dd.MM.yyyy", German, DateTimeStyles.None, out datum))
             {
-                return $@"FEHLER: Belegdatum ""{fields[0]}"" ungültig.";
+                return $@"Belegdatum ""{fields[0]}"" ungültig.";
             }
             if (!IsAccount(fields[1]) || !IsAccount(fields[2]))
             {
-                return $@"FEHLER: Konto ""{fields[1]}"" oder Gegenkonto ""{fields[2]}"" ungültig.";
+                return $@"Konto ""{fields[1]}"" oder Gegenkonto ""{fields[2]}"" ungültig.";
             }
             if (!decimal.TryParse(fields[3], NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, German, out betrag))
             {
-                return $@"FEHLER: Betrag ""{fields[3]}"" ungültig.";
+                return $@"Betrag ""{fields[3]}"" ungültig.";
             }
-            return string.Format(German, @"{0:dd.MM.yyyy} {1} an {2} {3:0.00} gebucht.", datum, fields[1], fields[2], betrag);
+            booking = string.Format(German, @"{0:dd.MM.yyyy} {1} an {2} {3:0.00} gebucht.", datum, fields[1], fields[2], betrag);
+            return null;
         }
 
         private static bool IsAccount(string field)
