@@ -313,7 +313,7 @@ namespace Dorrinex.App.ReWe.BuImporter
                     }
                     import.DefaultStapelname = _daten.StapelNameDefault;
                     import.ExclusiveIfPossible = _daten.ExklusivAusfuehren;
-                    import.Mandantenwechsel = _daten.KeinMandantenwechsel;
+                    import.Mandantenwechsel = !_daten.KeinMandantenwechsel;
                     import.NurNeueKonten = _daten.NurNeueKonten;
                     import.SichernUndLoeschen = false;
                     import.SicherungsPfad = _daten.SicherungsPfad;
