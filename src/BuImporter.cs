@@ -299,9 +299,10 @@ namespace Dorrinex.App.ReWe.BuImporter
             int result = -1;
             if (File.Exists(fileName))
             {
+                IBuchungsImport import = null;
                 try // do the import!
                 {
-                    IBuchungsImport import = new Buchungsimport();
+                    import = new Buchungsimport();
                     import.AnhaengenAnDefaultStapelname = _daten.AnhaengenAnStapelNameDefault;
                     import.ASCIIFormat = _daten.ASCIIZeichensatz;
                     import.ConfigDatei = _daten.ConfigDatei;
@@ -353,7 +354,6 @@ namespace Dorrinex.App.ReWe.BuImporter
                     // Must run before Dispose, because the log reads AbbruchPosition and
                     // Fehlermeldungen from the import object.
                     var logFile = WriteImportLogFile(fileName, result, ref import);
-                    ((IDisposable)import).Dispose();
 
                     if (result != 0)
                     {
@@ -433,6 +433,10 @@ namespace Dorrinex.App.ReWe.BuImporter
                 catch (Exception ex)
                 {
                     Static.TraceError("Fehler beim BuchungsImport:\n{0}", ex);
+                }
+                finally
+                {
+                    ((IDisposable)import)?.Dispose();
                 }
             }
             else
