@@ -31,7 +31,7 @@ namespace Dorrinex.App.ReWe.BuImporter
             try
             {
                 var directory = Path.GetDirectoryName(LogFile);
-                if (!Directory.Exists(directory))
+                if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
@@ -56,7 +56,7 @@ namespace Dorrinex.App.ReWe.BuImporter
             // The prefix is added after TraceEvent, so trace listeners get the plain text and only
             // the console and file get the time, in the current culture's long time format.
             format = format.Insert(0, $@"{DateTime.Now.ToLongTimeString()}: [FEHLER] ");
-            Console.WriteLine(format, args);
+            Console.WriteLine((args == null) ? format : string.Format(format, args));
 
             if (!string.IsNullOrEmpty(LogFile))
             {
@@ -91,7 +91,7 @@ namespace Dorrinex.App.ReWe.BuImporter
         {
             Trace.TraceInformation(format, args);
             format = format.Insert(0, $@"{DateTime.Now.ToLongTimeString()}: ");
-            Console.WriteLine(format, args);
+            Console.WriteLine((args == null) ? format : string.Format(format, args));
 
             if (!string.IsNullOrEmpty(LogFile))
             {
