@@ -141,7 +141,7 @@ namespace Dorrinex.App.ReWe.BuImporter
                                     if (_importFilesDelayed.Count > 0)
                                     {
                                         // delay execution by 30 seconds for files that were locked
-                                        Static.TraceInfo($@"Verzögerte Ausführung gelockter Dateien. Warte 30 Sekunden.");
+                                        Static.TraceInfo(@"Verzögerte Ausführung gelockter Dateien. Warte 30 Sekunden.");
                                         Thread.Sleep(30000);
                                         // The delayed list is copied first because ImportFile
                                         // appends to _importFilesDelayed, which would break a
@@ -353,7 +353,7 @@ namespace Dorrinex.App.ReWe.BuImporter
 
                     // Must run before Dispose, because the log reads AbbruchPosition and
                     // Fehlermeldungen from the import object.
-                    var logFile = WriteImportLogFile(fileName, result, ref import);
+                    var logFile = WriteImportLogFile(fileName, result, import);
 
                     if (result != 0)
                     {
@@ -452,7 +452,7 @@ namespace Dorrinex.App.ReWe.BuImporter
         /// name. It replaces any earlier log of that name. On success the "FEHLER: " prefix is
         /// stripped from the messages. The path is returned even if writing failed.
         /// </summary>
-        private string WriteImportLogFile(string fileName, int result, ref IBuchungsImport import)
+        private string WriteImportLogFile(string fileName, int result, IBuchungsImport import)
         {
             Static.TraceInfo(@"WriteImportLogFile(): fileName={0}, result={1}.", fileName, result);
 
